@@ -1,0 +1,190 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Data;
+using System.Net;
+using System.Text;
+
+namespace SMSScheduler
+{
+    public class SMSUtilities
+    {
+        /// <summary>
+        /// Rejects null, empty, whitespace-containing and lengths that are not a multiple of 4
+        /// before trying to decode. A plain word of four letters such as "test" passes and is
+        /// treated as Base64.
+        /// </summary>
+        public static Boolean IsBase64(string base64String)
+        {
+            if (string.IsNullOrEmpty(base64String) || base64String.Length % 4 != 0
+               || base64String.Contains(" ") || base64String.Contains("\t") || base64String.Contains("\r") || base64String.Contains("\n"))
+                return false;
+            try
+            {
+                Convert.FromBase64String(base64String);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Maps the URL-safe alphabet to the standard one and pads to a multiple of 4. For example,
+        /// a 6-character input is padded to 8 with "==".
+        /// </summary>
+        public static byte[] DecodeUrlBase64(string s)
+        {
+            s = s.Replace('-', '+').Replace('_', '/').PadRight(4 * ((s.Length + 3) / 4), '=');
+            return Convert.FromBase64String(s);
+        }
+
+        /// <summary>
+        /// MethodType comes from the Remark column. Any exception is logged and turns into an empty
+        /// return value, which the caller counts as a failure.
+        /// </summary>
+        public static string InvokeSMSAlert(string SMSGatewayURL, string userId, string Password, string ToNo, string Message, string MethodType, string Parameters, int TrayId, string GUID, string templateid)
+        {
+            string ClientMessage = "";
+            string urlQueryString = "";
+            try
+            {
+                // For JSON, Parameters must hold at least two "key=value" pairs split by '&'. The
+                // first value is the API key and the second is the sender id. Fewer pairs throw
+                // and give an empty reply.
+                if (MethodType.Contains("json") == true)
+                {
+                    string[] Msparam = Parameters.Split('&');
+                    string[] ApiKey = Msparam[0].Split('=');
+                    string[] Display = Msparam[1].Split('=');
+                    string APIKey = ApiKey[1].ToString().Trim();
+                    string display = Display[1].ToString().Trim();
+                    //Using the json request
+                    ClientMessage = MakeWebRequestJSON(SMSGatewayURL, APIKey, ToNo, Message, display);
+                }
+                else if (MethodType.Contains("thridParty") == true)
+                {
+                    //Decode Base64 message
+                    if (IsBase64(Message))
+                    {
+                        // Only messages that pass IsBase64 are decoded. Anything else is
+                        // substituted as it is.
+                        byte[] bytes = DecodeUrlBase64(Message);
+                        string message = System.Text.Encoding.UTF8.GetString(bytes);
+                        Message = message; //decoded message
+                    }
+                    // The values are placed into the query string without URL encoding, so spaces
+                    // or '&' in the text change the request.
+                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Message);
+                    urlQueryString = SMSGatewayURL + "?" + Parameters;
+                    ClientMessage = MakeWebRequest(urlQueryString);
+                }
+                else
+                {
+                    //Using the POST method
+                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim());
+                    Parameters = Parameters.Replace("#message", Message);
+                    Parameters = Parameters.Replace("#GUID", GUID);
+                    Parameters = Parameters.Replace("#templateid", templateid);
+                    // Replacing #GUID again has no further effect, because the first pass already
+                    // removed every occurrence.
+                    Parameters = Parameters.Replace("#GUID", GUID);
+                    urlQueryString = SMSGatewayURL + "?" + Parameters;                    
+                    // Only the base URL is logged, not the filled-in query string.
+                    WriteToFile("urlQueryString:" + SMSGatewayURL);
+                    ClientMessage = MakeWebRequest(urlQueryString);
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteToFile("Service Exception:" + ex.Message.ToString());
+            }
+
+            return ClientMessage;
+        }
+        /// <summary>
+        /// The JSON body is built by string concatenation, so a quote or backslash in the message
+        /// or a field breaks the payload. Errors are logged and give an empty reply.
+        /// </summary>
+        protected static string MakeWebRequestJSON(string SMSGatewayURL, string APIKey, string to, string message, string display)
+        {
+            string response1 = "";
+            StringBuilder postData = new StringBuilder();
+            try
+            {
+                string urlQueryString = "{\r\n\"apikey\": \"" + APIKey + "\",\r\n\"senderid\": \"" + display + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + message + "\",\r\n\"mobiles\": \"" + to + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
+                string uri = SMSGatewayURL;
+                WebClient client = new WebClient();                
+                client.Headers["Content-type"] = "application/json";
+                client.Encoding = System.Text.Encoding.UTF8;
+                 response1 = client.UploadString(uri, "POST", urlQueryString);
+              
+            }
+            catch (Exception ex)
+            {
+                WriteToFile("Service Exception:" + ex.Message.ToString());
+            }
+            return response1;
+        }
+        /// <summary>
+        /// All the data travels in the URL. The POST body is empty. Only the first line of the
+        /// response is returned, and exceptions are left for the caller to catch.
+        /// </summary>
+        public static string MakeWebRequest(string strURL)
+        {
+            string response = "";
+            string postData = "";
+            StreamWriter requestWriter = null;
+            Uri uri = null;
+            System.Net.HttpWebRequest webRequest = null;
+            string output = null;
+            string output1 = null;
+            webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strURL);
+            webRequest.Method = "POST";
+            webRequest.ContentType = "application/x-www-form-urlencoded";
+            requestWriter = new StreamWriter(webRequest.GetRequestStream());
+            requestWriter.Write(postData);
+            requestWriter.Close();
+
+            System.Net.HttpWebResponse webResponse = null;
+            webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
+            StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
+            output1 = sRead.ReadLine();
+            sRead.Close();
+
+            return output1;
+        }
+        #region WriteToFile
+
+        public static void WriteToFile(string Message)
+        {
+            // Logs go into a Logs folder beside the executable, one file per day. The date
+            // separators '/' are replaced so the name is a valid file name.
+            string path = AppDomain.CurrentDomain.BaseDirectory + "\\Logs";
+            if (!Directory.Exists(path))
+            {
+                Directory.CreateDirectory(path);
+            }
+            // ToShortDateString follows the machine culture, so the file name format depends on
+            // regional settings.
+            string filepath = AppDomain.CurrentDomain.BaseDirectory + "\\Logs\\ServiceLog_" + DateTime.Now.ToShortDateString().Replace("/", "_") + ".txt";
+            if (!File.Exists(filepath))
+            {
+                // Create a file to write to.   
+                using (StreamWriter sw = File.CreateText(filepath))
+                {
+                    sw.WriteLine(Message);
+                }
+            }
+            else
+            {
+                using (StreamWriter sw = File.AppendText(filepath))
+                {
+                    sw.WriteLine(Message);
+                }
+            }
+        }
+        #endregion
+    }
+}
