@@ -13,7 +13,7 @@ namespace SMSScheduler
         public static void Start()
         {
             SMSUtilities.WriteToFile("SMS service JobScheduler  Start");
-            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler();
+            IScheduler scheduler = StdSchedulerFactory.GetDefaultScheduler().Result;
             scheduler.Start();
 
             IJobDetail job = JobBuilder.Create<SMSJob>().Build();

@@ -3,6 +3,7 @@ using System;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Data;
+using System.Threading.Tasks;
 
 
 namespace SMSScheduler
@@ -18,7 +19,7 @@ namespace SMSScheduler
         /// Sends every pending row once per run. Each row has its own try/catch, so one failing row
         /// is marked with status 2 and the loop goes on to the next.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             SMSUtilities.WriteToFile("SMS Sending Start  ------->");
             BusinessLogicLayer.EventTransactionBL objBL = new BusinessLogicLayer.EventTransactionBL();
@@ -129,6 +130,7 @@ namespace SMSScheduler
                 SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + 0 + "ClientMessage------->" + ex1.Message.ToString());
                 SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex1.Message.ToString());
             }
+            return Task.CompletedTask;
         }
     }
 }
