@@ -16,12 +16,19 @@ namespace SMSScheduler.Tests
         public readonly string RecordFile = Path.GetTempFileName();
         private readonly Process gateway;
 
-        public GatewayFixture()
+        /// <summary>A loopback URL on a port that nothing listens on.</summary>
+        public static string UnusedLoopbackUrl()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return "http://127.0.0.1:" + port + "/";
+        }
+
+        public GatewayFixture()
+        {
+            Url = UnusedLoopbackUrl();
             gateway = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SMSGateway.exe"), Url + " " + RecordFile)
             {
                 UseShellExecute = false,

@@ -2,8 +2,6 @@ using Quartz.Impl;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using Xunit;
@@ -15,11 +13,7 @@ namespace SMSScheduler.Tests
         [Fact]
         public async Task StartRunsSMSJobAtOnce()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Database.Reset("http://127.0.0.1:" + closedPort + "/send", "plain", "to=#to&message=#message");
+            Database.Reset(GatewayFixture.UnusedLoopbackUrl() + "send", "plain", "to=#to&message=#message");
             int id = Database.Queue(0, "5550100", "Hello", null, DateTime.Now);
 
             JobScheduler.Start();
