@@ -75,9 +75,8 @@ namespace SMSScheduler
                                 {
                                     SMSUtilities.WriteToFile("SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(drRow["Transaction_Id"]) + "Creation_Date------->" + creationdate);
                                     objBL.UpdateTransaction(Convert.ToInt32(drRow["Transaction_Id"]), -99, "2 days before Old Data status changed");
-                                    // This break stops the whole loop, so every row after the
-                                    // first stale one waits for the next run.
-                                    break;
+                                    // Only this stale row is skipped; the loop goes on to the next.
+                                    continue;
                                 }
 
                                 objBL.UpdateAlertTray(Convert.ToInt32(drRow["TrayId"]), 1, 1, "SMS Sending Start Successfully");

@@ -4,24 +4,26 @@ using System.IO;
 using System.Data;
 using System.Net;
 using System.Text;
+using System.Web;
 
 namespace SMSScheduler
 {
     public class SMSUtilities
     {
         /// <summary>
-        /// Rejects null, empty, whitespace-containing and lengths that are not a multiple of 4
-        /// before trying to decode. A plain word of four letters such as "test" passes and is
-        /// treated as Base64.
+        /// Rejects null, empty, whitespace-containing and lengths that no Base64 can have, then
+        /// decodes with DecodeUrlBase64, so the standard and the URL-safe alphabet pass, padded or
+        /// not. The decoded bytes must be valid UTF-8, so a plain word such as "test" is not taken
+        /// for Base64; a short one such as "OK" that decodes to text still is.
         /// </summary>
         public static Boolean IsBase64(string base64String)
         {
-            if (string.IsNullOrEmpty(base64String) || base64String.Length % 4 != 0
+            if (string.IsNullOrEmpty(base64String) || base64String.Length % 4 == 1
                || base64String.Contains(" ") || base64String.Contains("\t") || base64String.Contains("\r") || base64String.Contains("\n"))
                 return false;
             try
             {
-                Convert.FromBase64String(base64String);
+                new UTF8Encoding(false, true).GetString(DecodeUrlBase64(base64String));
                 return true;
             }
             catch (Exception)
@@ -74,19 +76,19 @@ namespace SMSScheduler
                         string message = System.Text.Encoding.UTF8.GetString(bytes);
                         Message = message; //decoded message
                     }
-                    // The values are placed into the query string without URL encoding, so spaces
-                    // or '&' in the text change the request.
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim()).Replace("#message", Message);
+                    // The values are URL encoded, so spaces, '&', '+' or '#' in the text reach the
+                    // gateway as they are.
+                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.ToString().Trim())).Replace("#message", Uri.EscapeDataString(Message));
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     ClientMessage = MakeWebRequest(urlQueryString);
                 }
                 else
                 {
                     //Using the POST method
-                    Parameters = Parameters.Replace("#to", ToNo.ToString().Trim());
-                    Parameters = Parameters.Replace("#message", Message);
-                    Parameters = Parameters.Replace("#GUID", GUID);
-                    Parameters = Parameters.Replace("#templateid", templateid);
+                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.ToString().Trim()));
+                    Parameters = Parameters.Replace("#message", Uri.EscapeDataString(Message));
+                    Parameters = Parameters.Replace("#GUID", Uri.EscapeDataString(GUID));
+                    Parameters = Parameters.Replace("#templateid", Uri.EscapeDataString(templateid));
                     // Replacing #GUID again has no further effect, because the first pass already
                     // removed every occurrence.
                     Parameters = Parameters.Replace("#GUID", GUID);
@@ -104,8 +106,9 @@ namespace SMSScheduler
             return ClientMessage;
         }
         /// <summary>
-        /// The JSON body is built by string concatenation, so a quote or backslash in the message
-        /// or a field breaks the payload. Errors are logged and give an empty reply.
+        /// The JSON body is built by string concatenation, with each value escaped as a JSON string,
+        /// so a quote, backslash or newline in the message stays inside it. Errors are logged and
+        /// give an empty reply.
         /// </summary>
         protected static string MakeWebRequestJSON(string SMSGatewayURL, string APIKey, string to, string message, string display)
         {
@@ -113,7 +116,7 @@ namespace SMSScheduler
             StringBuilder postData = new StringBuilder();
             try
             {
-                string urlQueryString = "{\r\n\"apikey\": \"" + APIKey + "\",\r\n\"senderid\": \"" + display + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + message + "\",\r\n\"mobiles\": \"" + to + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
+                string urlQueryString = "{\r\n\"apikey\": \"" + HttpUtility.JavaScriptStringEncode(APIKey) + "\",\r\n\"senderid\": \"" + HttpUtility.JavaScriptStringEncode(display) + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + HttpUtility.JavaScriptStringEncode(to) + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
                 string uri = SMSGatewayURL;
                 WebClient client = new WebClient();                
                 client.Headers["Content-type"] = "application/json";
@@ -149,9 +152,12 @@ namespace SMSScheduler
 
             System.Net.HttpWebResponse webResponse = null;
             webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
-            StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
-            output1 = sRead.ReadLine();
-            sRead.Close();
+            using (webResponse)
+            {
+                StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
+                output1 = sRead.ReadLine();
+                sRead.Close();
+            }
 
             return output1;
         }

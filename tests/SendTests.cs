@@ -93,24 +93,24 @@ namespace SMSScheduler.Tests
             Assert.Equal("1,1,SMS Sending Start Successfully", Tray(futureTray));
             Assert.Equal("2|Refused: no recipient given", Database.Outcome(refused));
             Assert.Equal("-99|2 days before Old Data status changed", Database.Outcome(stale));
-            Assert.Equal("|", Database.Outcome(after));
-            Assert.Equal(new[] { "5550001\tDirect", "5550002\tPast" }, gateway.TakeRecorded());
+            Assert.Equal("1|Sms Send Successfully", Database.Outcome(after));
+            Assert.Equal(new[] { "5550001\tDirect", "5550002\tPast", "5550006\tAfter" }, gateway.TakeRecorded());
         }
 
         [Fact]
         public void EachRequestFormReachesTheGateway()
         {
-            string reply = SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550101", "Json text", "json", "apikey=KEY1&senderid=SENDER", 0, "", "");
+            string reply = SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550101", "Json \"text\" \\ end", "json", "apikey=KEY1&senderid=SENDER", 0, "", "");
             Assert.Contains("success", reply);
-            Assert.Equal(new[] { "5550101\tJson text\tKEY1\tSENDER" }, gateway.TakeRecorded());
+            Assert.Equal(new[] { "5550101\tJson \"text\" \\ end\tKEY1\tSENDER" }, gateway.TakeRecorded());
 
-            string base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("Decoded text"));
+            string base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes("Decoded ~ text")).TrimEnd('=').Replace('+', '-'); // URL-safe, unpadded
             Assert.Contains("MessageSent", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550102", base64, "thridParty", "to=#to&message=#message", 0, "", ""));
-            Assert.Contains("MessageSent", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550103", "Plain text", "thridParty", "to=#to&message=#message", 0, "", ""));
-            Assert.Equal(new[] { "5550102\tDecoded text", "5550103\tPlain text" }, gateway.TakeRecorded());
+            Assert.Contains("MessageSent", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "+5550103", "Plain & text + #1", "thridParty", "to=#to&message=#message", 0, "", ""));
+            Assert.Equal(new[] { "5550102\tDecoded ~ text", "+5550103\tPlain & text + #1" }, gateway.TakeRecorded());
 
-            Assert.Contains("MessageSent", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550104", "Plain", "", "to=#to&message=#message-#GUID-#templateid", 0, "G7", "T9"));
-            Assert.Equal(new[] { "5550104\tPlain-G7-T9" }, gateway.TakeRecorded());
+            Assert.Contains("MessageSent", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550104", "A&B", "", "to=#to&message=#message-#GUID-#templateid", 0, "G7", "T9"));
+            Assert.Equal(new[] { "5550104\tA&B-G7-T9" }, gateway.TakeRecorded());
 
             Assert.Equal("", SMSUtilities.InvokeSMSAlert(gateway.Url, "", "", "5550105", "Json text", "json", "apikey=KEY1", 0, "", ""));
             Assert.Empty(gateway.TakeRecorded());
