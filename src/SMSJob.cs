@@ -117,8 +117,8 @@ namespace SMSScheduler
                     {
                         // The row id is read again inside the handler, so a bad Transaction_Id
                         // throws out of the loop and is caught by the outer handler.
-                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(drRow["Transaction_Id"]) + "ClientMessage------->" + ex.Message.ToString());
-                        objBL.UpdateTransaction(Convert.ToInt32(drRow["Transaction_Id"]), 2, ex.Message.ToString());//2 means Exception
+                        SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + Convert.ToInt32(drRow["Transaction_Id"]) + "ClientMessage------->" + ex.Message);
+                        objBL.UpdateTransaction(Convert.ToInt32(drRow["Transaction_Id"]), 2, ex.Message);//2 means Exception
                     }
                 }
             }
@@ -126,8 +126,8 @@ namespace SMSScheduler
             {
                 // Reached when fetching the rows fails, or when the per-row handler itself throws.
                 // Transaction id 0 is logged because no row applies.
-                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + 0 + "ClientMessage------->" + ex1.Message.ToString());
-                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex1.Message.ToString());
+                SMSUtilities.WriteToFile("Issue in SMS Job ------->  Transaction_Id ------->" + 0 + "ClientMessage------->" + ex1.Message);
+                SMSUtilities.WriteToFile("Issue in SMS Job -------> " + ex1.Message);
             }
             return Task.CompletedTask;
         }

@@ -60,8 +60,8 @@ namespace SMSScheduler
                     string[] Msparam = Parameters.Split('&');
                     string[] ApiKey = Msparam[0].Split('=');
                     string[] Display = Msparam[1].Split('=');
-                    string APIKey = ApiKey[1].ToString().Trim();
-                    string display = Display[1].ToString().Trim();
+                    string APIKey = ApiKey[1].Trim();
+                    string display = Display[1].Trim();
                     //Using the json request
                     ClientMessage = MakeWebRequestJSON(SMSGatewayURL, APIKey, ToNo, Message, display);
                 }
@@ -78,14 +78,14 @@ namespace SMSScheduler
                     }
                     // The values are URL encoded, so spaces, '&', '+' or '#' in the text reach the
                     // gateway as they are.
-                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.ToString().Trim())).Replace("#message", Uri.EscapeDataString(Message));
+                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.Trim())).Replace("#message", Uri.EscapeDataString(Message));
                     urlQueryString = SMSGatewayURL + "?" + Parameters;
                     ClientMessage = MakeWebRequest(urlQueryString);
                 }
                 else
                 {
                     //Using the POST method
-                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.ToString().Trim()));
+                    Parameters = Parameters.Replace("#to", Uri.EscapeDataString(ToNo.Trim()));
                     Parameters = Parameters.Replace("#message", Uri.EscapeDataString(Message));
                     Parameters = Parameters.Replace("#GUID", Uri.EscapeDataString(GUID));
                     Parameters = Parameters.Replace("#templateid", Uri.EscapeDataString(templateid));
@@ -100,7 +100,7 @@ namespace SMSScheduler
             }
             catch (Exception ex)
             {
-                WriteToFile("Service Exception:" + ex.Message.ToString());
+                WriteToFile("Service Exception:" + ex.Message);
             }
 
             return ClientMessage;
@@ -126,7 +126,7 @@ namespace SMSScheduler
             }
             catch (Exception ex)
             {
-                WriteToFile("Service Exception:" + ex.Message.ToString());
+                WriteToFile("Service Exception:" + ex.Message);
             }
             return response1;
         }
