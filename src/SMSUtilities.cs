@@ -73,8 +73,7 @@ namespace SMSScheduler
                         // Only messages that pass IsBase64 are decoded. Anything else is
                         // substituted as it is.
                         byte[] bytes = DecodeUrlBase64(Message);
-                        string message = System.Text.Encoding.UTF8.GetString(bytes);
-                        Message = message; //decoded message
+                        Message = System.Text.Encoding.UTF8.GetString(bytes); //decoded message
                     }
                     // The values are URL encoded, so spaces, '&', '+' or '#' in the text reach the
                     // gateway as they are.
@@ -113,15 +112,13 @@ namespace SMSScheduler
         protected static string MakeWebRequestJSON(string SMSGatewayURL, string APIKey, string to, string message, string display)
         {
             string response1 = "";
-            StringBuilder postData = new StringBuilder();
             try
             {
                 string urlQueryString = "{\r\n\"apikey\": \"" + HttpUtility.JavaScriptStringEncode(APIKey) + "\",\r\n\"senderid\": \"" + HttpUtility.JavaScriptStringEncode(display) + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + HttpUtility.JavaScriptStringEncode(to) + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
-                string uri = SMSGatewayURL;
                 WebClient client = new WebClient();                
                 client.Headers["Content-type"] = "application/json";
                 client.Encoding = System.Text.Encoding.UTF8;
-                 response1 = client.UploadString(uri, "POST", urlQueryString);
+                 response1 = client.UploadString(SMSGatewayURL, "POST", urlQueryString);
               
             }
             catch (Exception ex)
@@ -136,12 +133,9 @@ namespace SMSScheduler
         /// </summary>
         public static string MakeWebRequest(string strURL)
         {
-            string response = "";
             string postData = "";
             StreamWriter requestWriter = null;
-            Uri uri = null;
             System.Net.HttpWebRequest webRequest = null;
-            string output = null;
             string output1 = null;
             webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strURL);
             webRequest.Method = "POST";
@@ -150,8 +144,7 @@ namespace SMSScheduler
             requestWriter.Write(postData);
             requestWriter.Close();
 
-            System.Net.HttpWebResponse webResponse = null;
-            webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
+            System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
             using (webResponse)
             {
                 StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
