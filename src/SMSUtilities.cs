@@ -57,11 +57,11 @@ namespace SMSScheduler
                 // and give an empty reply.
                 if (MethodType.Contains("json") == true)
                 {
-                    string[] Msparam = Parameters.Split('&');
-                    string[] ApiKey = Msparam[0].Split('=');
-                    string[] Display = Msparam[1].Split('=');
-                    string APIKey = ApiKey[1].Trim();
-                    string display = Display[1].Trim();
+                    string[] ParamPairs = Parameters.Split('&');
+                    string[] ApiKeyPair = ParamPairs[0].Split('=');
+                    string[] DisplayPair = ParamPairs[1].Split('=');
+                    string APIKey = ApiKeyPair[1].Trim();
+                    string display = DisplayPair[1].Trim();
                     //Using the json request
                     ClientMessage = MakeWebRequestJSON(SMSGatewayURL, APIKey, ToNo, Message, display);
                 }
@@ -111,21 +111,21 @@ namespace SMSScheduler
         /// </summary>
         protected static string MakeWebRequestJSON(string SMSGatewayURL, string APIKey, string to, string message, string display)
         {
-            string response1 = "";
+            string response = "";
             try
             {
-                string urlQueryString = "{\r\n\"apikey\": \"" + HttpUtility.JavaScriptStringEncode(APIKey) + "\",\r\n\"senderid\": \"" + HttpUtility.JavaScriptStringEncode(display) + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + HttpUtility.JavaScriptStringEncode(to) + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
+                string jsonBody = "{\r\n\"apikey\": \"" + HttpUtility.JavaScriptStringEncode(APIKey) + "\",\r\n\"senderid\": \"" + HttpUtility.JavaScriptStringEncode(display) + "\",\r\n\"unicode\": \"yes\",\r\n\"schedule\": \"\",\r\n\"sending-time\": \"\",\r\n\"message-type\": \"sms\",\r\n\"sms-list\": [\r\n{\r\n\"message\": \"" + HttpUtility.JavaScriptStringEncode(message) + "\",\r\n\"mobiles\": \"" + HttpUtility.JavaScriptStringEncode(to) + "\",\r\n\"client-sms-ids\": \"\"\r\n}\r\n]\r\n}";
                 WebClient client = new WebClient();                
                 client.Headers["Content-type"] = "application/json";
                 client.Encoding = System.Text.Encoding.UTF8;
-                 response1 = client.UploadString(SMSGatewayURL, "POST", urlQueryString);
+                 response = client.UploadString(SMSGatewayURL, "POST", jsonBody);
               
             }
             catch (Exception ex)
             {
                 WriteToFile("Service Exception:" + ex.Message);
             }
-            return response1;
+            return response;
         }
         /// <summary>
         /// All the data travels in the URL. The POST body is empty. Only the first line of the
@@ -136,7 +136,7 @@ namespace SMSScheduler
             string postData = "";
             StreamWriter requestWriter = null;
             System.Net.HttpWebRequest webRequest = null;
-            string output1 = null;
+            string output = null;
             webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(strURL);
             webRequest.Method = "POST";
             webRequest.ContentType = "application/x-www-form-urlencoded";
@@ -148,11 +148,11 @@ namespace SMSScheduler
             using (webResponse)
             {
                 StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
-                output1 = sRead.ReadLine();
+                output = sRead.ReadLine();
                 sRead.Close();
             }
 
-            return output1;
+            return output;
         }
         #region WriteToFile
 
