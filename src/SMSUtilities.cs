@@ -144,8 +144,7 @@ namespace SMSScheduler
             requestWriter.Write(postData);
             requestWriter.Close();
 
-            System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse();
-            using (webResponse)
+            using (System.Net.HttpWebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse())
             {
                 StreamReader sRead = new StreamReader(webResponse.GetResponseStream());
                 output = sRead.ReadLine();
